@@ -63,7 +63,10 @@ namespace LaptopSammlerTest {
       if(!measure) { Console.WriteLine("Vergleich: "+Core.Compare(output)); return 0; }
       using(var stop=new CancellationTokenSource()) {
         Console.CancelKeyPress+=(s,e)=>{e.Cancel=true;stop.Cancel();};
-        var r=Core.Run(get("--name",Environment.MachineName),get("--data",Core.Home),o.ContainsKey("--test"),(int)seconds,watts,get("--battery","Nicht dokumentiert"),t=>Console.WriteLine("["+Core.Stamp+"] "+t),stop.Token,o.ContainsKey("--disk"));
+        Dictionary<string,object> r;
+        // As in the GUI, a failure after Ctrl+C counts as cancelled, whatever form it takes.
+        try { r=Core.Run(get("--name",Environment.MachineName),get("--data",Core.Home),o.ContainsKey("--test"),(int)seconds,watts,get("--battery","Nicht dokumentiert"),t=>Console.WriteLine("["+Core.Stamp+"] "+t),stop.Token,o.ContainsKey("--disk")); }
+        catch(Exception) when(stop.IsCancellationRequested) { throw new OperationCanceledException(); }
         Console.WriteLine("Bericht: "+Core.Save(r,output));
         foreach(string h in (List<string>)r["Hinweise"]) Console.WriteLine("- "+h);
       }
