@@ -1,7 +1,10 @@
 // Stand-in for Windows' power status, which Mono's X11 driver leaves unimplemented: runs the program in
-// an AppDomain with the program's own .config after patching SystemInformation.PowerStatus (Lib.Harmony; no display needed) to
-// read /sys/class/power_supply; no supply there means mains power and no system battery.
+// an AppDomain with the program's own .config after patching SystemInformation.PowerStatus (Lib.Harmony)
+// to read /sys/class/power_supply; no supply there means mains power and no system battery. It also
+// stands in for the Windows shell's opening of documents and web addresses (Process.Start of anything
+// but an .exe), which Mono lacks, by handing them to xdg-open.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -16,7 +19,13 @@ namespace StandIn {
       return domain.ExecuteAssembly(exe,args);
     }
     public static void Patch() {
-      new Harmony("standin.power").Patch(AccessTools.PropertyGetter(typeof(SystemInformation),"PowerStatus"),prefix:new HarmonyMethod(typeof(Launcher),nameof(Power)));
+      var harmony=new Harmony("standin");
+      harmony.Patch(AccessTools.PropertyGetter(typeof(SystemInformation),"PowerStatus"),prefix:new HarmonyMethod(typeof(Launcher),nameof(Power)));
+      harmony.Patch(AccessTools.Method(typeof(Process),"Start",new[]{typeof(string)}),prefix:new HarmonyMethod(typeof(Launcher),nameof(Open)));
+    }
+    static bool Open(string fileName,ref Process __result) {
+      if(fileName.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)) return true;
+      __result=Process.Start(new ProcessStartInfo("xdg-open","\""+fileName+"\""){UseShellExecute=false}); return false;
     }
     static string Read(string dir,string name) { return File.Exists(Path.Combine(dir,name))?File.ReadAllText(Path.Combine(dir,name)).Trim():""; }
     static bool Power(ref PowerStatus __result) {
