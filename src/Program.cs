@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -11,8 +12,12 @@ namespace LaptopSammlerTest {
     static readonly string[] Flags={"--help","-h","--test","--observe","--compare","--tools-only","--inventory-tools","--choose-tools","--disk","--no-tools","--offline"};
     static readonly string[] Values={"--import-tool-profile","--export-tool-profile","--data","--out","--seconds","--watts","--name","--battery","--state-root"};
 
+    [DllImport("kernel32.dll")] static extern bool AttachConsole(int processId);
+
     [STAThread]
     static int Main(string[] args) {
+      // A WinExe has no console of its own; the command line's output goes to the console it was started from.
+      if(args.Length>0) try { AttachConsole(-1); } catch(EntryPointNotFoundException) {}
       try { return Start(args); }
       catch(ArgumentException ex) { Console.Error.WriteLine(ex.Message); return 2; }
       catch(OperationCanceledException) { Console.Error.WriteLine("["+Core.Stamp+"] Abgebrochen; kein unvollständiger Bericht gespeichert."); return 1; }
