@@ -16,8 +16,11 @@ namespace StandIn {
       exe=Path.GetFullPath(exe);
       var domain=AppDomain.CreateDomain("Programm",null,new AppDomainSetup{ApplicationBase=Path.GetDirectoryName(exe),ConfigurationFile=exe+".config"});
       domain.DoCallBack(Patch);
+      // Mono raises Ctrl+C in the first AppDomain only; it is handed on to the program's own handlers.
+      Console.CancelKeyPress+=delegate(object s,ConsoleCancelEventArgs e) { e.Cancel=true; domain.DoCallBack(Interrupt); };
       return domain.ExecuteAssembly(exe,args);
     }
+    static void Interrupt() { typeof(Console).GetMethod("DoConsoleCancelEvent",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static).Invoke(null,null); }
     public static void Patch() {
       var harmony=new Harmony("standin");
       harmony.Patch(AccessTools.PropertyGetter(typeof(SystemInformation),"PowerStatus"),prefix:new HarmonyMethod(typeof(Launcher),nameof(Power)));
