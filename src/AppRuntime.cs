@@ -21,7 +21,8 @@ namespace LaptopSammlerTest {
     static string StatusPath { get { return Path.Combine(StateRoot,"update-status.ini"); } }
     static volatile bool cancelTools;
 
-    static Version V(string text) { Version v; return Version.TryParse(text??"",out v)?v:new Version(0,0); }
+    // Missing parts count as 0, so 24.9 and 24.9.0.0 are the same version.
+    static Version V(string text) { Version v; return Version.TryParse(text??"",out v)?new Version(v.Major,v.Minor,Math.Max(v.Build,0),Math.Max(v.Revision,0)):new Version(0,0,0,0); }
     static string Get(Dictionary<string,string> s,string key) { return s.ContainsKey(key)?s[key]:""; }
 
     /// <summary>
@@ -97,8 +98,9 @@ namespace LaptopSammlerTest {
       string file=Path.Combine(dir,name.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)?name:tool.Name+"-Setup.exe");
       try { Directory.CreateDirectory(dir); using(var web=new WebClient()) web.DownloadFile(DownloadBase==""?tool.Url:DownloadBase.TrimEnd('/')+"/"+source.Host+source.PathAndQuery,file); }
       catch(Exception ex) { return "Download fehlgeschlagen: "+ex.Message; }
-      // No downgrades: an installer that is not newer than the installed version is not run.
-      if(present && V(FileVersionInfo.GetVersionInfo(file).ProductVersion)<=V(found[1])) return "aktuell ("+found[1]+"); Installer nicht neuer, nicht ausgeführt.";
+      // No downgrades: an installer whose file version is not newer than the installed version is not run.
+      var info=FileVersionInfo.GetVersionInfo(file); var offer=new Version(info.FileMajorPart,info.FileMinorPart,info.FileBuildPart,info.FilePrivatePart);
+      if(present && offer>new Version(0,0,0,0) && offer<=V(found[1])) return "aktuell ("+found[1]+"); Installer "+offer+" nicht neuer, nicht ausgeführt.";
       try { using(var p=Process.Start(new ProcessStartInfo(file,tool.Args){UseShellExecute=true})) p.WaitForExit(); }
       catch(Exception ex) { return "Installer fehlgeschlagen: "+ex.Message; }
       found=ToolSelection.Find(tool); present=found!=null;

@@ -131,7 +131,7 @@ public class Tests {
     return AppRuntime.RunTools(false,t=>{texts.Add(t);each(t);});
   }
 
-  [Fact] public void ToolRunInstallsMissingToolThenSkipsItWithOptionOff() {
+  [Fact] public void ToolRunInstallsMissingToolSkipsItWithOptionOffAndNeverDowngrades() {
     Fresh(); Registry.CurrentUser.DeleteSubKeyTree(Uninstall+"VLC",false); var texts=new List<string>();
     using(Serve(Core.Version)) {
       Assert.Equal(0,RunTools(true,texts,t=>{},"VLC"));
@@ -139,6 +139,8 @@ public class Tests {
       Assert.StartsWith("Werkzeug 1/1: VLC",texts[0]); Assert.Contains("VLC: installiert (VLC 1.0.0.0)",texts.Last());
       Assert.Equal(0,RunTools(false,texts,t=>{},"VLC"));
       Assert.Contains("VLC: vorhanden (VLC 1.0.0.0), übersprungen.",texts.Last());
+      Assert.Equal(0,RunTools(true,texts,t=>{},"VLC"));
+      Assert.Contains("VLC: aktuell (1.0.0.0); Installer 1.0.0.0 nicht neuer",texts.Last());
     }
   }
 
