@@ -78,20 +78,21 @@ namespace LaptopSammlerTest {
     public static int RunTools(bool console,Action<string> progress) {
       cancelTools=false;
       var profile=ToolSelection.Load(); var chosen=ToolSelection.Catalogue.Where(t=>profile.Selected.Contains(t.Name)).ToList();
-      var lines=new List<string>(); int open=0;
+      // The inventory is read once for the run; only a tool whose installer ran is looked up again.
+      var lines=new List<string>(); var inventory=ToolSelection.Inventory(new List<string>()); int open=0;
       Action<string> show=delegate(string status) { if(console) Console.WriteLine(status); if(progress!=null) progress(status+"\r\n"+string.Join("\r\n",lines)); };
       for(int i=0;i<chosen.Count;i++) {
         bool present=false; string step="Werkzeug "+(i+1)+"/"+chosen.Count+": ";
         if(cancelTools) lines.Add(chosen[i].Name+": abgebrochen, nicht geprüft.");
-        else { show(step+chosen[i].Name+" wird geprüft …"); lines.Add(chosen[i].Name+": "+Install(chosen[i],profile.UpdateExisting,out present)); show("["+Core.Stamp+"] "+step+lines.Last()); }
+        else { show(step+chosen[i].Name+" wird geprüft …"); lines.Add(chosen[i].Name+": "+Install(chosen[i],profile.UpdateExisting,inventory,out present)); show("["+Core.Stamp+"] "+step+lines.Last()); }
         if(!present) open++;
       }
       show("["+Core.Stamp+"] Werkzeugprüfung beendet: "+(chosen.Count-open)+" von "+chosen.Count+" Werkzeugen installiert.");
       return open==0?0:1;
     }
 
-    static string Install(Tool tool,bool updateExisting,out bool present) {
-      string[] found=ToolSelection.Find(tool); present=found!=null;
+    static string Install(Tool tool,bool updateExisting,List<string[]> inventory,out bool present) {
+      string[] found=ToolSelection.Find(tool,inventory); present=found!=null;
       if(present && !updateExisting) return "vorhanden ("+found[0]+" "+found[1]+"), übersprungen.";
       if(present && (tool.Name=="ChatGPT" || tool.Name=="Codex") && Process.GetProcessesByName(tool.Name).Length>0) return "läuft gerade; Update übersprungen, das Programm wird nicht zwangsweise geschlossen.";
       var source=new Uri(tool.Url); string name=Path.GetFileName(source.LocalPath), dir=Path.Combine(StateRoot,"Installer",tool.Name);

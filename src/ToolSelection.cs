@@ -97,7 +97,7 @@ namespace LaptopSammlerTest {
     }
 
     public static string[] Find(Tool tool) { return Find(tool,Inventory(new List<string>())); }
-    static string[] Find(Tool tool,List<string[]> inventory) { return inventory.FirstOrDefault(e=>tool.Find.Split('|').Any(f=>e[0].StartsWith(f,StringComparison.OrdinalIgnoreCase))); }
+    public static string[] Find(Tool tool,List<string[]> inventory) { return inventory.FirstOrDefault(e=>tool.Find.Split('|').Any(f=>e[0].StartsWith(f,StringComparison.OrdinalIgnoreCase))); }
 
     /// <summary>The report of --inventory-tools: every tool, its selection and what was found; nothing is changed.</summary>
     public static string InventoryText() {
