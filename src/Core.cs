@@ -74,7 +74,8 @@ namespace LaptopSammlerTest {
         }
         Interlocked.Add(ref bytes,local);
       },token,TaskCreationOptions.LongRunning,TaskScheduler.Default));
-      Task.WaitAll(tasks.ToArray());
+      // A cancelled worker surfaces inside an AggregateException; the caller gets the cancel itself.
+      try { Task.WaitAll(tasks.ToArray()); } catch(AggregateException) { token.ThrowIfCancellationRequested(); throw; }
       token.ThrowIfCancellationRequested();
       // Throughput across all workers together in MiB/s; for example 800 MiB hashed in 4 s gives
       // 200.0.

@@ -39,7 +39,7 @@ public class Tests {
 
   [Fact] public void CpuTestMeasuresAndCancels() {
     Assert.True(Core.Cpu(2,1,CancellationToken.None)>0);
-    Assert.IsType<System.Threading.Tasks.TaskCanceledException>(Assert.Throws<AggregateException>(()=>Core.Cpu(1,5,new CancellationToken(true))).InnerException);
+    Assert.Throws<OperationCanceledException>(()=>Core.Cpu(1,5,new CancellationToken(true)));
   }
 
   [Fact] public void WriteTestChecksSpaceAndRemovesOnlyItsOwnFile() {
