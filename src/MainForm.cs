@@ -6,9 +6,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace LaptopSammlerTest {
  class MainForm : Form {
