@@ -33,10 +33,10 @@ namespace LaptopSammlerTest {
    Action<int,string,Control> row=delegate(int i,string title,Control c){layout.Controls.Add(new Label{Text=title,AutoSize=true,Padding=new Padding(0,7,0,0)},0,i);c.Dock=DockStyle.Fill;layout.Controls.Add(c,1,i);};
    name.Text=Environment.MachineName;path.Text=Core.Home;output.Text=AppRuntime.Reports;
    row(0,"Laptop-Bezeichnung",name);row(1,"Datenordner zum Testen",path);row(2,"Berichtsordner",output);
-   foreach(int row_index in new[]{1,2}){int which=row_index;
+   foreach(int which in new[]{1,2}){
     Button b=new Button{Text="Auswählen",Dock=DockStyle.Fill};
     b.Click+=delegate{using(FolderBrowserDialog d=new FolderBrowserDialog()){d.Description=which==1?"Internen Datenordner für den Schreibtest wählen":"Berichte aller Laptops hier sammeln";if(d.ShowDialog()==DialogResult.OK){(which==1?path:output).Text=d.SelectedPath;}}};
-    layout.Controls.Add(b,2,row_index);tips.SetToolTip(b,"Ordner auswählen. Für den Leistungstest den späteren internen Datenordner wählen.");}
+    layout.Controls.Add(b,2,which);tips.SetToolTip(b,"Ordner auswählen. Für den Leistungstest den späteren internen Datenordner wählen.");}
    duration.Minimum=10;duration.Maximum=86400;duration.Value=120;watts.DecimalPlaces=2;watts.Maximum=2000;
    battery.DropDownStyle=ComboBoxStyle.DropDownList;battery.Items.AddRange(new object[]{"Nicht dokumentiert","Akku eingebaut, lädt nicht","Ohne Akku","Akku lädt – nicht vergleichbar"});battery.SelectedIndex=0;
    row(3,"Beobachtung (Sekunden)",duration);row(4,"Gemessene Watt (0=offen)",watts);row(5,"Strom-Messzustand",battery);
@@ -77,7 +77,7 @@ namespace LaptopSammlerTest {
    if(stop!=null||installing||updateBlocked)return;
    // All control values are read here on the UI thread, because the worker started below must not
    // touch the controls.
-   string label=name.Text,folder=path.Text,state=(string)battery.Text;int sec=(int)duration.Value;double w=(double)watts.Value;bool writeTest=disk.Checked;
+   string label=name.Text,folder=path.Text,state=battery.Text;int sec=(int)duration.Value;double w=(double)watts.Value;bool writeTest=disk.Checked;
    stop=new CancellationTokenSource();quick.Enabled=observe.Enabled=compare.Enabled=tools.Enabled=false;cancel.Enabled=true;
    // Progress text is marshalled through BeginInvoke; the IsDisposed check avoids posting to a
    // form that was already closed.
@@ -85,7 +85,7 @@ namespace LaptopSammlerTest {
     // The report is saved only after Run returns normally, so a cancelled or failed run never
     // writes a partial report. The log expects Save to have produced Vergleich.csv in the output
     // folder.
-    string p=Core.Save(r,o);log.Text=File.ReadAllText(Path.Combine(o,"Vergleich.csv"),System.Text.Encoding.UTF8)+"\r\n\r\nBericht: "+p+"\r\n\r\n"+string.Join("\r\n",(List<string>)r["Hinweise"]);status.Text="["+Core.Stamp+"] Fertig. Berichte vergleichen öffnet die Übersicht.";
+    string p=Core.Save(r,o);log.Text=File.ReadAllText(Path.Combine(o,"Vergleich.csv"),Encoding.UTF8)+"\r\n\r\nBericht: "+p+"\r\n\r\n"+string.Join("\r\n",(List<string>)r["Hinweise"]);status.Text="["+Core.Stamp+"] Fertig. Berichte vergleichen öffnet die Übersicht.";
    }catch(Exception ex){if(stop.IsCancellationRequested)status.Text="["+Core.Stamp+"] Abgebrochen; kein unvollständiger Bericht gespeichert.";else{log.Text=Core.Error(ex);MessageBox.Show(log.Text,"Laptop-Sammler-Test");}}finally{stop.Dispose();stop=null;quick.Enabled=observe.Enabled=compare.Enabled=!updateBlocked;tools.Enabled=!updateBlocked&&!AppRuntime.OfflineMode;cancel.Enabled=false;}
   }
   void InitializeBootstrap(){
