@@ -88,14 +88,14 @@ namespace LaptopSammlerTest {
       // writers on the drive.
       CheckSpace(folder,1L<<30);
       var block=new byte[1048576]; using(var rng=RandomNumberGenerator.Create()) rng.GetBytes(block);
-      bool write=false;
+      bool created=false;
       try {
         var sw=Stopwatch.StartNew();
         using(var source=CancellationTokenSource.CreateLinkedTokenSource(token))
         using(var s=new FileStream(file,FileMode.CreateNew,FileAccess.Write,FileShare.None,1048576,FileOptions.WriteThrough|FileOptions.Asynchronous)) {
           // Set only after CreateNew succeeded, so the finally block never deletes a file of the
           // same name that this call did not create.
-          write=true;
+          created=true;
           // The 20-second limit applies only to the linked token, so a timeout surfaces as
           // OperationCanceledException while the caller's token stays uncancelled; Run uses that
           // difference to tell a timeout from a user cancel.
@@ -107,7 +107,7 @@ namespace LaptopSammlerTest {
           s.FlushAsync(source.Token).GetAwaiter().GetResult();
         }
         return Math.Round(128.0/sw.Elapsed.TotalSeconds,1);
-      } finally { if(write && File.Exists(file)) File.Delete(file); }
+      } finally { if(created && File.Exists(file)) File.Delete(file); }
     }
 
     static ulong[] CpuTimes() { Times i,k,u; if(!GetSystemTimes(out i,out k,out u)) throw new IOException("CPU-Auslastung konnte nicht gelesen werden."); return new[]{i.Value,k.Value,u.Value}; }
